@@ -1,0 +1,22 @@
+namespace Meridian_Mail_Service
+{
+    partial class MeridianMailService
+    {
+        private System.ComponentModel.IContainer components;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            components = new System.ComponentModel.Container();
+            this.ServiceName = "Meridian Mail Service";
+        }
+    }
+}

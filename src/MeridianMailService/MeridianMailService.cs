@@ -472,7 +472,8 @@ namespace Meridian_Mail_Service
                                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                     }
 
-                                    await sc.SendMailAsync(mailMsg);
+                                    // Send() on a pool thread: under Mono, SendMailAsync completes before it clears its "in progress" flag, so the next mail would fail.
+                                    await Task.Run(() => sc.Send(mailMsg));
 
                                     if (idlist.Count > 0)
                                     {
@@ -653,7 +654,8 @@ namespace Meridian_Mail_Service
                                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                     }
 
-                                    await sc.SendMailAsync(mailMsg);
+                                    // Send() on a pool thread: under Mono, SendMailAsync completes before it clears its "in progress" flag, so the next mail would fail.
+                                    await Task.Run(() => sc.Send(mailMsg));
 
                                     DocMemoryStream?.Dispose();
                                     RendMemoryStream?.Dispose();

@@ -57,9 +57,9 @@ namespace Meridian_Mail_Service
             }
         }
 
-        private Dictionary<string, string> GetData(string connectionString)
+        private List<KeyValuePair<string, string>> GetData(string connectionString)
         {
-            Dictionary<string, string> EmailDispName = new Dictionary<string, string>();
+            List<KeyValuePair<string, string>> EmailDispName = new List<KeyValuePair<string, string>>();
 
             using (var connection = new OleDbConnection(connectionString))
             {
@@ -73,7 +73,7 @@ namespace Meridian_Mail_Service
                         {
                             while (reader.Read())
                             {
-                                EmailDispName.Add(reader.GetString(0), reader.GetString(1));
+                                EmailDispName.Add(new KeyValuePair<string, string>(reader.GetString(0), reader.GetString(1)));
                             }
                         }
                     }
@@ -135,9 +135,14 @@ namespace Meridian_Mail_Service
             {
                 SendMail(_cancellationTokenSource.Token).Wait();
             }
+            catch (AggregateException) when (_cancellationTokenSource.IsCancellationRequested)
+            {
+                // OnStop cancelled the cycle's delay and disposed the timer
+            }
             finally
             {
-                _timer.Change(TimeSpan.FromMinutes(g_smtpTransmissioninterval), TimeSpan.FromMinutes(g_smtpTransmissioninterval));
+                if (!_cancellationTokenSource.IsCancellationRequested)
+                    _timer.Change(TimeSpan.FromMinutes(g_smtpTransmissioninterval), TimeSpan.FromMinutes(g_smtpTransmissioninterval));
             }
             
         }
@@ -345,13 +350,13 @@ namespace Meridian_Mail_Service
                 try
                 {
                     connec.Open();
-                    Dictionary<string, string> EmailDetails = GetData(connectionString);
+                    List<KeyValuePair<string, string>> EmailDetails = GetData(connectionString);
 
                     foreach (var pair in EmailDetails)
                     {
                         Dictionary<string, string> EmailDispName = new Dictionary<string, string>();
 
-                        using (var command = new OleDbCommand("SELECT Id, SentDate, ObjectId, DisplayName, EmailAddress, Subject, Message, Body, DocumentAttachmentID, RenditionAttachmentID, \r\n\t\t\t\t\t\t\t\t\t\t\tIsHTML FROM EmailQueue where EmailAddress like ? and subject like ? ", connec))
+                        using (var command = new OleDbCommand("SELECT Id, SentDate, ObjectId, DisplayName, EmailAddress, Subject, Message, Body, DocumentAttachmentID, RenditionAttachmentID, \r\n\t\t\t\t\t\t\t\t\t\t\tIsHTML FROM EmailQueue where EmailAddress = ? and subject = ? ", connec))
                         {
                             command.Parameters.AddWithValue("?", pair.Value);
                             command.Parameters.AddWithValue("?", pair.Key);
@@ -368,6 +373,8 @@ namespace Meridian_Mail_Service
                             MemoryStream DocMemoryStream = null, RendMemoryStream = null;
                             using (var reader = command.ExecuteReader())
                             {
+                                try
+                                {
                                 while (reader.Read())
                                 {
                                     id = reader.GetInt32(0);
@@ -459,8 +466,6 @@ namespace Meridian_Mail_Service
                                         LogException(new Exception(String.Format("EmailDispName.Add Failed " + e.Message)));
                                     }
                                 }
-                                try
-                                {
                                     //Adding people to group email
                                     foreach (var Email in EmailDispName)
                                     {
@@ -586,6 +591,8 @@ namespace Meridian_Mail_Service
                                 int rendAttId = reader.GetInt32(9);
                                 isHTML = reader.GetBoolean(10);
 
+                                try
+                                {
                                 MailMessage mailMsg = new MailMessage();
 
                                 mailMsg.From = new MailAddress(smtpSenderAddress);
@@ -647,8 +654,6 @@ namespace Meridian_Mail_Service
                                     mailMsg.To.Add(new MailAddress(result.Email, result.Disp));
                                 }
 
-                                try
-                                {
                                     if (sc.EnableSsl)
                                     {
                                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;

@@ -82,14 +82,16 @@ namespace MeridianMailService.Tests
         {
             WriteSettings(Smtp());
             Sql("INSERT INTO EmailQueueAttachments VALUES (1, 'doc.txt', 'text/plain', X'646F63'), (2, 'rendition.pdf', 'application/pdf', X'2550');" +
-                "INSERT INTO EmailQueue VALUES (1, '2026-12-10 10:00:00', 'obj1', 'Ann;Bob', 'ann@example.com;bob@example.com', 'Doc one', '<p>Msg</p>', '<b>Body</b>', 1, 2, 1)," +
+                "INSERT INTO EmailQueue VALUES (0, '2026-12-10 10:00:00', 'obj0', 'Nobody', 'not an address', 'Bad', 'M', 'B', 0, 0, 0)," +
+                " (1, '2026-12-10 10:00:00', 'obj1', 'Ann;Bob', 'ann@example.com;bob@example.com', 'Doc one', '<p>Msg</p>', '<b>Body</b>', 1, 2, 1)," +
                 " (2, '2026-12-10 10:00:00', 'obj2', 'Cid', 'cid@example.com', 'Doc two', 'Plain ', 'text', 0, 0, 0);");
 
             service.Start();
 
-            Assert.True(Poll(() => Queued() == 0));
+            // A row that cannot become a mail stays queued, and the rows after it are still sent.
+            Assert.True(Poll(() => Queued() == 1 && smtp.Messages.Count == 2));
+            Assert.Equal(0, Sql("SELECT Id FROM EmailQueue"));
             var mails = smtp.Messages;
-            Assert.Equal(2, mails.Count);
             var html = mails.Single(m => m.Contains("Subject: Doc one"));
             Assert.Contains("From: meridian@example.com", html);
             Assert.Contains("To: \"Ann\" <ann@example.com>, \"Bob\" <bob@example.com>", html);
@@ -109,22 +111,47 @@ namespace MeridianMailService.Tests
         public void GroupsRowsOfOneAddressAndSubjectIntoOneMail()
         {
             WriteSettings(Smtp(group: true));
-            Sql("INSERT INTO EmailQueueAttachments VALUES (1, 'first.txt', 'text/plain', X'31'), (2, 'second.txt', 'text/plain', X'32');" +
+            Sql("INSERT INTO EmailQueueAttachments VALUES (1, 'first.txt', 'text/plain', X'31'), (2, 'second.txt', 'text/plain', X'32'), (3, 'bad.txt', 'text', X'33');" +
                 "INSERT INTO EmailQueue VALUES (1, '2026-12-10 10:00:00', 'obj1', 'Ann', 'ann@example.com', 'Changed', 'Hello ', 'first', 1, 0, 1)," +
                 " (2, '2026-12-10 10:01:00', 'obj2', 'Ann', 'ann@example.com', 'Changed', 'Hello ', 'second', 2, 0, 1)," +
-                " (3, '2026-12-10 10:02:00', 'obj3', 'Cid', 'cid@example.com', 'Released', 'Hi ', 'third', 0, 0, 1);");
+                " (3, '2026-12-10 10:02:00', 'obj3', 'Cid', 'cid@example.com', 'Released', 'Hi ', 'third', 0, 0, 1)," +
+                " (4, '2026-12-10 10:03:00', 'obj4', 'Bob', 'bob@example.com', 'Changed', 'Hi ', 'bob', 0, 0, 1)," +
+                " (5, '2026-12-10 10:04:00', 'obj5', 'Bea', 'bea@example.com', 'Broken', 'Hi ', 'bea', 3, 0, 1);");
 
             service.Start();
 
-            Assert.True(Poll(() => Queued() == 0));
+            // Bob's group shares Ann's subject; Bea's has an attachment that cannot be read and stays queued.
+            Assert.True(Poll(() => Queued() == 1 && smtp.Messages.Count == 3));
+            Assert.Equal(5, Sql("SELECT Id FROM EmailQueue"));
             var mails = smtp.Messages;
-            Assert.Equal(2, mails.Count);
-            var grouped = mails.Single(m => m.Contains("Subject: Changed"));
+            Assert.Contains("Hi bob", mails.Single(m => m.Contains("To: \"Bob\" <bob@example.com>")));
+            var grouped = mails.Single(m => m.Contains("To: \"Ann\" <ann@example.com>"));
             Assert.Contains("Hello first<br>second", grouped);
             Assert.Contains("filename=first.txt", grouped);
             Assert.Contains("filename=second.txt", grouped);
             Assert.Contains("Hi third", mails.Single(m => m.Contains("Subject: Released")));
-            Assert.Equal(0, Sql("SELECT COUNT(*) FROM EmailQueueAttachments"));
+            Assert.Equal(3, Sql("SELECT AttachmentID FROM EmailQueueAttachments"));
+        }
+
+        [Fact]
+        public void StopDuringASendCycleEndsTheServiceCleanly()
+        {
+            // Run as the README starts it: mono-service calls OnStop on SIGTERM.
+            WriteSettings(Smtp());
+            Sql("INSERT INTO EmailQueue VALUES (1, '2026-12-10 10:00:00', 'obj1', 'Cid', 'cid@example.com', 'Doc', 'M', 'B', 0, 0, 0);");
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeridianMailService.exe");
+            var host = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -d:" + dir + " -l:" + Path.Combine(dir, "service.lock") + " " + exe) { UseShellExecute = false });
+            try
+            {
+                // The row is sent before the cycle's closing 10 s delay: the stop comes within it.
+                Assert.True(Poll(() => Queued() == 0));
+            }
+            finally
+            {
+                Process.Start("kill", host.Id.ToString()).WaitForExit();
+            }
+            Assert.True(host.WaitForExit(10000));
+            Assert.Equal(0, host.ExitCode);
         }
 
         [Fact]

@@ -356,7 +356,7 @@ namespace Meridian_Mail_Service
                     {
                         Dictionary<string, string> EmailDispName = new Dictionary<string, string>();
 
-                        using (var command = new OleDbCommand("SELECT Id, SentDate, ObjectId, DisplayName, EmailAddress, Subject, Message, Body, DocumentAttachmentID, RenditionAttachmentID, \r\n\t\t\t\t\t\t\t\t\t\t\tIsHTML FROM EmailQueue where EmailAddress = ? and subject = ? ", connec))
+                        using (var command = new OleDbCommand("SELECT Id, SentDate, ObjectId, DisplayName, EmailAddress, Subject, Message, Body, DocumentAttachmentID, RenditionAttachmentID, IsHTML FROM EmailQueue where EmailAddress = ? and subject = ? ", connec))
                         {
                             command.Parameters.AddWithValue("?", pair.Value);
                             command.Parameters.AddWithValue("?", pair.Key);
@@ -567,7 +567,7 @@ namespace Meridian_Mail_Service
                 try
                 {
                     con.Open();
-                    var query = "SELECT Id, SentDate, ObjectId, DisplayName, EmailAddress, Subject, Message, Body, DocumentAttachmentID, RenditionAttachmentID,\tIsHTML FROM EmailQueue";
+                    var query = "SELECT Id, SentDate, ObjectId, DisplayName, EmailAddress, Subject, Message, Body, DocumentAttachmentID, RenditionAttachmentID, IsHTML FROM EmailQueue";
 
                     using (var command = new OleDbCommand(query, con))
                     {

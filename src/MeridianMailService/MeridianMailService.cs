@@ -59,7 +59,7 @@ namespace Meridian_Mail_Service
 
         private List<KeyValuePair<string, string>> GetData(string connectionString)
         {
-            List<KeyValuePair<string, string>> EmailDispName = new List<KeyValuePair<string, string>>();
+            List<KeyValuePair<string, string>> subjectAddresses = new List<KeyValuePair<string, string>>();
 
             using (var connection = new OleDbConnection(connectionString))
             {
@@ -73,7 +73,7 @@ namespace Meridian_Mail_Service
                         {
                             while (reader.Read())
                             {
-                                EmailDispName.Add(new KeyValuePair<string, string>(reader.GetString(0), reader.GetString(1)));
+                                subjectAddresses.Add(new KeyValuePair<string, string>(reader.GetString(0), reader.GetString(1)));
                             }
                         }
                     }
@@ -83,7 +83,7 @@ namespace Meridian_Mail_Service
                     LogException(ex);
                 }
             }
-            return EmailDispName;
+            return subjectAddresses;
         }
 
         public MeridianMailService()
@@ -367,7 +367,7 @@ namespace Meridian_Mail_Service
  
                             string displayName = "", emailAddress = "", subject = "", Message = "", Body = "";
                             int id = 0;
-                            string BODY = "";
+                            string mailBody = "";
                             MailMessage mailMsg = new MailMessage();
                             bool isHTML = true;
                             MemoryStream DocMemoryStream = null, RendMemoryStream = null;
@@ -395,14 +395,14 @@ namespace Meridian_Mail_Service
 
                                     mailMsg.From = new MailAddress(smtpSenderAddress);
                                     mailMsg.Subject = subject;
-                                    if (BODY.Length > 0)
+                                    if (mailBody.Length > 0)
                                     {
-                                        BODY += "<br>";
+                                        mailBody += "<br>";
                                     } else
                                     {
-                                        BODY = Message;
+                                        mailBody = Message;
                                     }
-                                    BODY += Body; 
+                                    mailBody += Body; 
                                     mailMsg.IsBodyHtml = isHTML;
 
                                     if (docAttId != 0)
@@ -452,8 +452,8 @@ namespace Meridian_Mail_Service
                                         }
                                     }
 
-                                    string[] emailArray = displayName.Split(';');
-                                    var zip = emailAddress.Split(';').Zip(emailArray, (EmailA, DispN) => new { Email = EmailA, Disp = DispN });
+                                    string[] displayNames = displayName.Split(';');
+                                    var zip = emailAddress.Split(';').Zip(displayNames, (EmailA, DispN) => new { Email = EmailA, Disp = DispN });
                                     try
                                     {
                                     foreach (var result in zip)
@@ -471,7 +471,7 @@ namespace Meridian_Mail_Service
                                     {
                                         mailMsg.To.Add(new MailAddress(Email.Key, Email.Value));
                                     }
-                                    mailMsg.Body = BODY;
+                                    mailMsg.Body = mailBody;
                                     if (sc.EnableSsl)
                                     {
                                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -647,8 +647,8 @@ namespace Meridian_Mail_Service
                                     }
                                 }
 
-                                string[] emailArray = displayName.Split(';');
-                                var emailDetails = emailAddress.Split(';').Zip(emailArray, (EmailA, DispN) => new { Email = EmailA, Disp = DispN });
+                                string[] displayNames = displayName.Split(';');
+                                var emailDetails = emailAddress.Split(';').Zip(displayNames, (EmailA, DispN) => new { Email = EmailA, Disp = DispN });
                                 foreach (var result in emailDetails)
                                 {
                                     mailMsg.To.Add(new MailAddress(result.Email, result.Disp));

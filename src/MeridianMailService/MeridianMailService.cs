@@ -124,7 +124,8 @@ namespace Meridian_Mail_Service
                 g_smtpTransmissioninterval = 5; //Default value in minutes
             }
 
-            _timer = new Timer(new TimerCallback(TimerCallback), "", TimeSpan.Zero, TimeSpan.FromMinutes(g_smtpTransmissioninterval));
+            _timer = new Timer(new TimerCallback(TimerCallback), "", Timeout.Infinite, Timeout.Infinite);
+            _timer.Change(TimeSpan.Zero, TimeSpan.FromMinutes(g_smtpTransmissioninterval));
         }
 
         private void TimerCallback(object state)

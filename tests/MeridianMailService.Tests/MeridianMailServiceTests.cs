@@ -150,7 +150,8 @@ namespace MeridianMailService.Tests
             {
                 Process.Start("kill", host.Id.ToString()).WaitForExit();
             }
-            Assert.True(host.WaitForExit(10000));
+            // At times Mono's exit waits for an idle pool thread to time out, up to a minute.
+            Assert.True(host.WaitForExit(70000));
             Assert.Equal(0, host.ExitCode);
         }
 
@@ -189,8 +190,8 @@ namespace MeridianMailService.Tests
             {
                 service.Start();
 
-                Assert.True(Poll(() => trace.ToString().Contains("SMTP settings are not complete. Msg=SMTP Host is empty, ")));
-                Assert.Contains("+ Error on EventLog: ", trace.ToString());
+                Assert.True(Poll(() => trace.ToString().Contains("+ Error on EventLog: ")));
+                Assert.Contains("SMTP settings are not complete. Msg=SMTP Host is empty, ", trace.ToString());
             }
             finally
             {

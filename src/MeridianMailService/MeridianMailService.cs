@@ -415,13 +415,13 @@ namespace Meridian_Mail_Service
                                             {
                                                 while (reader1.Read())
                                                 {
-                                                    var attachemntID = reader1.GetInt32(0);
+                                                    var attachmentID = reader1.GetInt32(0);
                                                     var filename = reader1.GetString(1);
-                                                    var contentype = reader1.GetString(2);
+                                                    var contentType = reader1.GetString(2);
                                                     Byte[] data = (byte[])(reader1.GetValue(3));
 
                                                     DocMemoryStream = new MemoryStream(data);
-                                                    ContentType ctDoc = new ContentType(contentype);
+                                                    ContentType ctDoc = new ContentType(contentType);
                                                     Attachment attachment = new Attachment(DocMemoryStream, ctDoc);
                                                     attachment.Name = filename;
                                                     mailMsg.Attachments.Add(attachment);
@@ -438,13 +438,13 @@ namespace Meridian_Mail_Service
                                             {
                                                 while (reader1.Read())
                                                 {
-                                                    var attachemntID = reader1.GetInt32(0);
+                                                    var attachmentID = reader1.GetInt32(0);
                                                     var filename = reader1.GetString(1);
-                                                    var contentype = reader1.GetString(2);
+                                                    var contentType = reader1.GetString(2);
                                                     Byte[] data = (byte[])(reader1.GetValue(3));
 
                                                     RendMemoryStream = new MemoryStream(data);
-                                                    ContentType ctRend = new ContentType(contentype);
+                                                    ContentType ctRend = new ContentType(contentType);
                                                     Attachment attachment = new Attachment(RendMemoryStream, ctRend);
                                                     attachment.Name = filename;
                                                     mailMsg.Attachments.Add(attachment);
@@ -610,13 +610,13 @@ namespace Meridian_Mail_Service
                                         {
                                             while (reader1.Read())
                                             {
-                                                var attachemntID = reader1.GetInt32(0);
+                                                var attachmentID = reader1.GetInt32(0);
                                                 var filename = reader1.GetString(1);
-                                                var contentype = reader1.GetString(2);
+                                                var contentType = reader1.GetString(2);
                                                 Byte[] data = (byte[])(reader1.GetValue(3));
 
                                                 DocMemoryStream = new MemoryStream(data);
-                                                ContentType ctDoc = new ContentType(contentype);
+                                                ContentType ctDoc = new ContentType(contentType);
                                                 Attachment attachment = new Attachment(DocMemoryStream, ctDoc);
                                                 attachment.Name = filename;
                                                 mailMsg.Attachments.Add(attachment);
@@ -633,13 +633,13 @@ namespace Meridian_Mail_Service
                                         {
                                             while (reader1.Read())
                                             {
-                                                var attachemntID = reader1.GetInt32(0);
+                                                var attachmentID = reader1.GetInt32(0);
                                                 var filename = reader1.GetString(1);
-                                                var contentype = reader1.GetString(2);
+                                                var contentType = reader1.GetString(2);
                                                 Byte[] data = (byte[])(reader1.GetValue(3));
 
                                                 RendMemoryStream = new MemoryStream(data);
-                                                ContentType ctRend = new ContentType(contentype);
+                                                ContentType ctRend = new ContentType(contentType);
                                                 Attachment attachment = new Attachment(RendMemoryStream, ctRend);
                                                 attachment.Name = filename;
                                                 mailMsg.Attachments.Add(attachment);

@@ -53,7 +53,7 @@ namespace Meridian_Mail_Service
                 }
 
                 Trace.WriteLine(sb.ToString());
-                Trace.WriteLine("+ Error on EventLog: " + string.Format("{0}", eventLogException.Message));
+                Trace.WriteLine("+ Error on EventLog: " + eventLogException.Message);
             }
         }
 
